@@ -259,9 +259,7 @@ namespace SdkHelper
                 reportLog += $"{Environment.NewLine}SSR_GetGeneralLogData: success = {ret}, sdwEnrollNumber = {sdwEnrollNumber},   dwVerifyMode = {dwVerifyMode},   dwInOutMode = {dwInOutMode}, dwWorkCode = {dwWorkCode}, {dwYear}/{dwMonth}/{dwDay} {dwHour}:{dwMinute}";
 
                 this.sdk.GetLastError(ref idwErrorCode);
-                // ElapsedTicks are Stopwatch ticks, not TimeSpan ticks. The shown time is only
-                // right when Stopwatch.Frequency is 10,000,000.
-                reportLog += $"{Environment.NewLine}...{new TimeSpan(watch.ElapsedTicks)}";
+                reportLog += $"{Environment.NewLine}...{watch.Elapsed}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
                 watch = System.Diagnostics.Stopwatch.StartNew();
@@ -284,7 +282,7 @@ namespace SdkHelper
                 reportLog += $"{Environment.NewLine}GetAllGLogData: success = {ret}, dwTMachineNumber = {dwTMachineNumber},  dwEnrollNumber = {dwEnrollNumber},  dwEMachineNumber = {dwEMachineNumber},  dwVerifyMode = {dwVerifyMode},  dwInOutMode = {dwInOutMode}, {dwYear}/{dwMonth}/{dwDay} {dwHour}:{dwMinute}";
 
                 this.sdk.GetLastError(ref idwErrorCode);
-                reportLog += $"{Environment.NewLine}...{new TimeSpan(watch.ElapsedTicks)}";
+                reportLog += $"{Environment.NewLine}...{watch.Elapsed}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
                 // Reset plus Start does the same as StartNew, just reusing the instance. Later
@@ -315,7 +313,7 @@ namespace SdkHelper
                 reportLog += $"{Environment.NewLine}GetAllSLogData: success = {ret}, dwMachineNumber={dwMachineNumber}, dwTMachineNumber={dwTMachineNumber}, dwSEnrollNumber={dwSEnrollNumber}, Params4={Params4}, Params1={Params1}, Params2={Params2}, dwManipulation={dwManipulation}, Params3={Params3}, {dwYear}/{dwMonth}/{dwDay} {dwHour}:{dwMinute}";
 
                 this.sdk.GetLastError(ref idwErrorCode);
-                reportLog += $"{Environment.NewLine}...{new TimeSpan(watch.ElapsedTicks)} GetLastError={idwErrorCode}";
+                reportLog += $"{Environment.NewLine}...{watch.Elapsed} GetLastError={idwErrorCode}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
                 watch.Reset();
@@ -335,7 +333,7 @@ namespace SdkHelper
                 reportLog += $"{Environment.NewLine}GetGeneralLogData: success = {ret},  dwTMachineNumber={dwTMachineNumber}, dwEnrollNumber={dwEnrollNumber}, dwEMachineNumber={dwEMachineNumber}, dwVerifyMode={dwVerifyMode}, dwInOutMode={dwInOutMode}, {dwYear}/{dwMonth}/{dwDay} {dwHour}:{dwMinute}";
 
                 // There is no GetLastError here, so this section shows no error code.
-                reportLog += $"{Environment.NewLine}...{new TimeSpan(watch.ElapsedTicks)}";
+                reportLog += $"{Environment.NewLine}...{watch.Elapsed}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
                 string tmpStr = null;
@@ -349,14 +347,13 @@ namespace SdkHelper
                                                     ref tmpStr);
                 reportLog += $"{Environment.NewLine}GetGeneralLogDataStr: success = {ret}, dwEnrollNumber={dwEnrollNumber}, dwVerifyMode={dwVerifyMode}, dwInOutMode={dwInOutMode}, TimeStr={tmpStr}";
 
-                reportLog += $"{Environment.NewLine}...{new TimeSpan(watch.ElapsedTicks)}";
+                reportLog += $"{Environment.NewLine}...{watch.Elapsed}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
                 watch.Reset();
                 watch.Start();
 
-                // The label says ReadAllSLogData, but the call is ReadSuperLogData.
-                reportLog += $"{Environment.NewLine}ReadAllSLogData = {this.sdk.ReadSuperLogData(dwMachineNumber)}";
+                reportLog += $"{Environment.NewLine}ReadSuperLogData = {this.sdk.ReadSuperLogData(dwMachineNumber)}";
                 ret = this.sdk.GetSuperLogData(dwMachineNumber,
                                                ref dwTMachineNumber,
                                                ref dwSEnrollNumber,
@@ -373,7 +370,7 @@ namespace SdkHelper
                 reportLog += $"{Environment.NewLine}GetSuperLogData: success = {ret}, dwTMachineNumber={dwTMachineNumber}, dwSEnrollNumber={dwSEnrollNumber}, Params4={Params4}, Params1={Params1}, Params2={Params2}, dwManipulation={dwManipulation}, Params3={Params3}, {dwYear}/{dwMonth}/{dwDay} {dwHour}:{dwMinute}";
 
                 this.sdk.GetLastError(ref idwErrorCode);
-                reportLog += $"{Environment.NewLine}...{new TimeSpan(watch.ElapsedTicks)} GetLastError={idwErrorCode}";
+                reportLog += $"{Environment.NewLine}...{watch.Elapsed} GetLastError={idwErrorCode}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
                 int dwSec2 = 0;
@@ -399,7 +396,7 @@ namespace SdkHelper
                 reportLog += $"{Environment.NewLine}GetSuperLogData2: success = {ret}, dwTMachineNumber={dwTMachineNumber}, dwSEnrollNumber={dwSEnrollNumber}, Params4={Params4}, Params1={Params1}, Params2={Params2}, dwManipulation={dwManipulation}, Params3={Params3}, {dwYear}/{dwMonth}/{dwDay} {dwHour}:{dwMinute}:{dwSec2}";
 
                 this.sdk.GetLastError(ref idwErrorCode);
-                reportLog += $"{Environment.NewLine}...{new TimeSpan(watch.ElapsedTicks)} GetLastError={idwErrorCode}";
+                reportLog += $"{Environment.NewLine}...{watch.Elapsed} GetLastError={idwErrorCode}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
                 watch.Stop();
@@ -492,9 +489,7 @@ namespace SdkHelper
                                 reportLog?.Invoke(this.IP4 + " Lỗi ghi thẻ mã thẻ = " + item.CardNo + ", Số sổ lương = " + item.Pin + ". " + ex.Message, false);
                             }
                         }
-                        // The count is batch size times the pass number, so the last line can be
-                        // higher than the total: 300/250 for 250 items.
-                        reportLog?.Invoke($"{this.IP4} đã xử lí {(temp * (i + 1))}/{data.Count} thẻ", true);
+                        reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(temp * (i + 1), data.Count)}/{data.Count} thẻ", true);
                     }
                     // Makes the device reload its data so the changes take effect.
                     this.sdk.RefreshData(1);
@@ -567,7 +562,7 @@ namespace SdkHelper
                         // Names from the device can carry a terminator and trailing bytes. Only
                         // text before the first NUL is kept, and a NUL at index 0 leaves the name
                         // as it is.
-                        int index = user.Name.IndexOf("\0");
+                        int index = user.Name.IndexOf('\0');
                         if (index > 0)
                         {
                             user.Name = user.Name.Substring(0, index);
@@ -657,7 +652,7 @@ namespace SdkHelper
                 }
                 var gettable = this.sdk?.GetAllUserPhoto(dwMachineNumber, pathFolderSaveFile) ?? false;
                 return gettable;
-            });
+            }, reportLog);
         }
 
         /// <summary>
@@ -782,7 +777,7 @@ namespace SdkHelper
                                 reportLog?.Invoke(this.IP4 + " Lỗi ghi thẻ mã thẻ = " + item.CardNo + ", Số sổ lương = " + item.Pin + ". " + ex.Message, false);
                             }
                         }
-                        reportLog?.Invoke($"{this.IP4} đã xử lí {(temp * (i + 1))}/{data.Count} thẻ", true);
+                        reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(temp * (i + 1), data.Count)}/{data.Count} thẻ", true);
                     }
                     this.sdk.RefreshData(1);
                 }
