@@ -46,6 +46,7 @@ namespace SdkHelper
         public RonaldJackX958AHelper(ILoger loger = null)
         {
             this.Log = loger;
+            this.SubscribeSdkEvents();
         }
 
         /// <summary>

@@ -170,5 +170,26 @@ namespace SdkHelper.Tests
             Assert.Contains("SSR_GetGeneralLogData: success = False", log);
             Assert.Contains("GetGeneralLogDataStr: success = False", log);
         }
+
+        [Fact]
+        public void Get_DeliversEachVerifyToReceiverRTLogRecord_Once()
+        {
+            var received = new List<ChamCong.Entity.RTLogRecord>();
+            this.helper.ReceiverRTLogRecord += (sender, record) => received.Add(record);
+            this.helper.Disconnect();
+            Assert.True(this.helper.Connect("127.0.0.1", 4370));
+            var first = new DateTime(2026, 12, 1, 8, 0, 5);
+            this.helper.sdk.Verify("11", 1, 0, first);
+            this.helper.sdk.Verify("12", 15, 1, first.AddMinutes(3));
+
+            this.helper.Get();
+
+            var withTime = received.Where(r => r.VerifitionMode != null).Select(r => (r.IDEmployee, r.Ip4, r.VerifitionMode, r.Time));
+            Assert.Equal(new[] { (11, "127.0.0.1", "1", first), (12, "127.0.0.1", "15", first.AddMinutes(3)) }, withTime);
+            Assert.Equal(new[] { 11, 11, 12, 12 }, received.Select(r => r.IDEmployee));
+
+            this.helper.Get();
+            Assert.Equal(4, received.Count);
+        }
     }
 }
