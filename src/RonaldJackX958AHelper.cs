@@ -437,7 +437,7 @@ namespace SdkHelper
                     {
                         //20-04-16 Clear bảng mã thẻ trước
                         //bug: X938 bị crash treo máy, X958 thì ok.
-                        if (this.sdk.ClearKeeperData(dwMachineNumber))
+                        if (this.sdk.ClearData(dwMachineNumber, 5))
                         {
                             reportLog?.Invoke(this.IP4 + " xóa tất cả thẻ ok", true);
                         }
@@ -694,6 +694,7 @@ namespace SdkHelper
                 catch (Exception ex)
                 {
                     ex.LogToDebugAndFile();
+                    users = null;
                 }
                 finally
                 {
@@ -723,7 +724,7 @@ namespace SdkHelper
                     {
                         //20-04-16 Clear bảng mã thẻ trước
                         //bug: X938 bị crash treo máy, X958 thì ok.
-                        if (this.sdk.ClearKeeperData(dwMachineNumber))
+                        if (this.sdk.ClearData(dwMachineNumber, 5))
                         {
                             reportLog?.Invoke(this.IP4 + " xóa tất cả thẻ ok", true);
                         }
@@ -752,6 +753,7 @@ namespace SdkHelper
                                         // The user is written first so the face template is
                                         // attached to an existing pin.
                                         isSuccess2 = sdk.SetUserFaceStr(dwMachineNumber, item.Pin, MaxLenFace, item.Face, item.Length);
+                                        isSuccess &= isSuccess2;
                                         break;
                                     case eSyncTB.delete:
                                         isSuccess &= sdk.SSR_DeleteEnrollData(dwMachineNumber, item.Pin, 12);

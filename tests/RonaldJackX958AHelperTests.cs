@@ -76,8 +76,10 @@ namespace SdkHelper.Tests
             Assert.Equal(new[] { "1:1001", "2:1002" }, this.helper.GetAllInfoUser().Select(u => u.Pin + ":" + u.CardNo));
             Assert.Contains("127.0.0.1 đã xử lí 2/2 thẻ", this.reports);
 
+            this.helper.sdk.Verify("1", 1, 0, new DateTime(2026, 3, 5, 7, 4, 9));
             Assert.True(this.helper.save(new List<UserData> { User("3", "1003") }, eSyncTB.set, clearAllData: true));
             Assert.Equal(new[] { "3" }, this.helper.GetAllInfoUser().Select(u => u.Pin));
+            Assert.Contains("SSR_GetGeneralLogData: success = True, sdwEnrollNumber = 1,", this.helper.GetLog());
 
             Assert.True(this.helper.save(new List<UserData> { User("3", "1003") }, eSyncTB.delete));
             Assert.Empty(this.helper.GetAllInfoUser());

@@ -247,22 +247,9 @@ namespace zkemkeeper
             return this.DeleteUser(dwEnrollNumber.ToString());
         }
 
-        public bool ClearKeeperData(int dwMachineNumber)
-        {
-            if (!this.connected)
-            {
-                return this.Fail(ErrorNotConnected);
-            }
-            this.users.Clear();
-            this.faces.Clear();
-            this.attLog.Clear();
-            this.operationLog.Clear();
-            this.AddOperation(OperationDataCleared, "");
-            return true;
-        }
-
         /// <summary>
-        /// Data flag 1 clears the attendance log; no other flag is kept by this terminal.
+        /// Data flag 1 clears the attendance log, flag 5 the users with their cards and faces; no
+        /// other flag is kept by this terminal.
         /// </summary>
         public bool ClearData(int dwMachineNumber, int DataFlag)
         {
@@ -270,11 +257,19 @@ namespace zkemkeeper
             {
                 return this.Fail(ErrorNotConnected);
             }
-            if (DataFlag != 1)
+            if (DataFlag == 1)
+            {
+                this.attLog.Clear();
+            }
+            else if (DataFlag == 5)
+            {
+                this.users.Clear();
+                this.faces.Clear();
+            }
+            else
             {
                 return this.Fail(ErrorRefused);
             }
-            this.attLog.Clear();
             this.AddOperation(OperationDataCleared, "");
             return true;
         }
