@@ -255,8 +255,8 @@ namespace SdkHelper
 
                 // This reads only the first record after ReadGeneralLogData, to show what a record
                 // looks like. It does not walk the whole log.
-                bool ret = (this.sdk.SSR_GetGeneralLogData(dwMachineNumber, out string sdwEnrollNumber, out dwVerifyMode,
-                                                     out dwInOutMode, out dwYear, out dwMonth, out dwDay, out dwHour, out dwMinute, out int dwSec, ref dwWorkCode));
+                bool ret = this.sdk.SSR_GetGeneralLogData(dwMachineNumber, out string sdwEnrollNumber, out dwVerifyMode,
+                                                    out dwInOutMode, out dwYear, out dwMonth, out dwDay, out dwHour, out dwMinute, out int dwSec, ref dwWorkCode);
                 reportLog += $"{Environment.NewLine}SSR_GetGeneralLogData: success = {ret}, sdwEnrollNumber = {sdwEnrollNumber},   dwVerifyMode = {dwVerifyMode},   dwInOutMode = {dwInOutMode}, dwWorkCode = {dwWorkCode}, {dwYear}/{dwMonth}/{dwDay} {dwHour}:{dwMinute}";
 
                 this.sdk.GetLastError(ref idwErrorCode);
@@ -611,8 +611,7 @@ namespace SdkHelper
                 if (this.StateConnect == eStateConnect.Connected)
                 {
                     this.sdk?.EnableDevice(dwMachineNumber, false);
-                    var result = funcGetData.Invoke();
-                    return result;
+                    return funcGetData.Invoke();
                 }
                 else
                 {
@@ -651,8 +650,7 @@ namespace SdkHelper
                 {
                     pathFolderSaveFile += @"\";
                 }
-                var gettable = this.sdk?.GetAllUserPhoto(dwMachineNumber, pathFolderSaveFile) ?? false;
-                return gettable;
+                return this.sdk?.GetAllUserPhoto(dwMachineNumber, pathFolderSaveFile) ?? false;
             }, reportLog);
         }
 
