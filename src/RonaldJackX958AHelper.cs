@@ -493,7 +493,7 @@ namespace SdkHelper
                         reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(temp * (i + 1), data.Count)}/{data.Count} thẻ", true);
                     }
                     // Makes the device reload its data so the changes take effect.
-                    this.sdk.RefreshData(1);
+                    this.sdk.RefreshData(dwMachineNumber);
                 }
                 else
                 {
@@ -780,7 +780,7 @@ namespace SdkHelper
                         }
                         reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(temp * (i + 1), data.Count)}/{data.Count} thẻ", true);
                     }
-                    this.sdk.RefreshData(1);
+                    this.sdk.RefreshData(dwMachineNumber);
                 }
                 else
                 {
