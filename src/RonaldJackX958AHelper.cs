@@ -546,8 +546,7 @@ namespace SdkHelper
         {
             try
             {
-                // Passed to GetUserFaceStr as the face index argument.
-                const int maxLenFace = 50;
+                const int faceIndex = 50;
                 // face and faceLen live outside the loop, so a user whose face read fails gets no
                 // Face set, but the next success overwrites them.
                 string face = "";
@@ -577,7 +576,7 @@ namespace SdkHelper
                         user.CardNo = cardnumber;
                     }
 
-                    if (this.sdk.GetUserFaceStr(dwMachineNumber, dwEnrollNumber, maxLenFace, ref face, ref faceLen))
+                    if (this.sdk.GetUserFaceStr(dwMachineNumber, dwEnrollNumber, faceIndex, ref face, ref faceLen))
                     {
                         user.Face = face;
                         user.Length = faceLen;
@@ -664,7 +663,7 @@ namespace SdkHelper
                 List<UserData> users = new List<UserData>();
                 try
                 {
-                    const int maxLenFace = 50;
+                    const int faceIndex = 50;
                     int faceLen = 0;
                     // This nested disable is redundant with GetDataDevice. The inner finally
                     // re-enables before the outer one does, so the device is enabled twice.
@@ -675,7 +674,7 @@ namespace SdkHelper
                         string face = "";
                         // Only users with a readable face are returned. Users without one are
                         // skipped.
-                        if (this.sdk.GetUserFaceStr(dwMachineNumber, dwEnrollNumber, maxLenFace, ref face, ref faceLen))
+                        if (this.sdk.GetUserFaceStr(dwMachineNumber, dwEnrollNumber, faceIndex, ref face, ref faceLen))
                         {
                             users.Add(new UserData()
                             {
@@ -716,7 +715,7 @@ namespace SdkHelper
                     {
                         reportLog?.Invoke(this.IP4 + " EnableDevice=false  FAIL. (Vui lòng khởi động lại máy chấm công.)", false);
                     }
-                    const int MaxLenFace = 50;
+                    const int faceIndex = 50;
 
                     if (clearAllData)
                     {
@@ -750,12 +749,12 @@ namespace SdkHelper
                                         isSuccess &= sdk.SSR_SetUserInfo(dwMachineNumber, item.Pin, item.Name, item.Password, 0, true);
                                         // The user is written first so the face template is
                                         // attached to an existing pin.
-                                        isSuccess2 = sdk.SetUserFaceStr(dwMachineNumber, item.Pin, MaxLenFace, item.Face, item.Length);
+                                        isSuccess2 = sdk.SetUserFaceStr(dwMachineNumber, item.Pin, faceIndex, item.Face, item.Length);
                                         isSuccess &= isSuccess2;
                                         break;
                                     case eSyncTB.delete:
                                         isSuccess &= sdk.SSR_DeleteEnrollData(dwMachineNumber, item.Pin, 12);
-                                        isSuccess2 = sdk.DelUserFace(dwMachineNumber, item.Pin, MaxLenFace);
+                                        isSuccess2 = sdk.DelUserFace(dwMachineNumber, item.Pin, faceIndex);
                                         break;
                                     case eSyncTB.get:
                                         throw new Exception(this.IP4 + " Tác vụ này ko đc hỗ trợ, chỉ dùng save/delete!");
