@@ -450,11 +450,11 @@ namespace SdkHelper
 
                     // Batch size for progress reporting. 250 items give Ceiling(2.5) = 3 passes:
                     // 100, 100, then 50.
-                    const int temp = 100;
-                    double loop = Math.Ceiling(1.0 * data.Count / temp);
+                    const int batchSize = 100;
+                    double loop = Math.Ceiling(1.0 * data.Count / batchSize);
                     for (int i = 0; i < loop; i++)
                     {
-                        foreach (var item in data.Skip(i * temp).Take(temp))
+                        foreach (var item in data.Skip(i * batchSize).Take(batchSize))
                         {
                             bool isSuccess = true;
                             try
@@ -490,7 +490,7 @@ namespace SdkHelper
                                 reportLog?.Invoke(this.IP4 + " Lỗi ghi thẻ mã thẻ = " + item.CardNo + ", Số sổ lương = " + item.Pin + ". " + ex.Message, false);
                             }
                         }
-                        reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(temp * (i + 1), data.Count)}/{data.Count} thẻ", true);
+                        reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(batchSize * (i + 1), data.Count)}/{data.Count} thẻ", true);
                     }
                     // Makes the device reload its data so the changes take effect.
                     this.sdk.RefreshData(dwMachineNumber);
@@ -732,11 +732,11 @@ namespace SdkHelper
                     }
                     reportLog?.Invoke($"{this.IP4} Bắt đầu ghi {data.Count} thẻ", true);
 
-                    const int temp = 100;
-                    double loop = Math.Ceiling(1.0 * data.Count / temp);
+                    const int batchSize = 100;
+                    double loop = Math.Ceiling(1.0 * data.Count / batchSize);
                     for (int i = 0; i < loop; i++)
                     {
-                        foreach (var item in data.Skip(i * temp).Take(temp))
+                        foreach (var item in data.Skip(i * batchSize).Take(batchSize))
                         {
                             bool isSuccess = true;
                             bool isSuccess2 = true;
@@ -777,7 +777,7 @@ namespace SdkHelper
                                 reportLog?.Invoke(this.IP4 + " Lỗi ghi thẻ mã thẻ = " + item.CardNo + ", Số sổ lương = " + item.Pin + ". " + ex.Message, false);
                             }
                         }
-                        reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(temp * (i + 1), data.Count)}/{data.Count} thẻ", true);
+                        reportLog?.Invoke($"{this.IP4} đã xử lí {Math.Min(batchSize * (i + 1), data.Count)}/{data.Count} thẻ", true);
                     }
                     this.sdk.RefreshData(dwMachineNumber);
                 }
