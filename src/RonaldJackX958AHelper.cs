@@ -337,7 +337,7 @@ namespace SdkHelper
                 reportLog += $"{Environment.NewLine}...{watch.Elapsed}";
 
                 reportLog += Environment.NewLine + "===================================" + Environment.NewLine;
-                string tmpStr = null;
+                string timeStr = null;
                 watch.Reset();
                 watch.Start();
                 reportLog += $"{Environment.NewLine}ReadGeneralLogData = {this.sdk.ReadGeneralLogData(dwMachineNumber)}";
@@ -345,8 +345,8 @@ namespace SdkHelper
                                                     ref dwEnrollNumber,
                                                     ref dwVerifyMode,
                                                     ref dwInOutMode,
-                                                    ref tmpStr);
-                reportLog += $"{Environment.NewLine}GetGeneralLogDataStr: success = {ret}, dwEnrollNumber={dwEnrollNumber}, dwVerifyMode={dwVerifyMode}, dwInOutMode={dwInOutMode}, TimeStr={tmpStr}";
+                                                    ref timeStr);
+                reportLog += $"{Environment.NewLine}GetGeneralLogDataStr: success = {ret}, dwEnrollNumber={dwEnrollNumber}, dwVerifyMode={dwVerifyMode}, dwInOutMode={dwInOutMode}, TimeStr={timeStr}";
 
                 reportLog += $"{Environment.NewLine}...{watch.Elapsed}";
 
@@ -739,7 +739,7 @@ namespace SdkHelper
                         foreach (var item in data.Skip(i * batchSize).Take(batchSize))
                         {
                             bool isSuccess = true;
-                            bool isSuccess2 = true;
+                            bool isFaceSuccess = true;
                             try
                             {
                                 switch (action)
@@ -749,12 +749,12 @@ namespace SdkHelper
                                         isSuccess &= sdk.SSR_SetUserInfo(dwMachineNumber, item.Pin, item.Name, item.Password, 0, true);
                                         // The user is written first so the face template is
                                         // attached to an existing pin.
-                                        isSuccess2 = sdk.SetUserFaceStr(dwMachineNumber, item.Pin, faceIndex, item.Face, item.Length);
-                                        isSuccess &= isSuccess2;
+                                        isFaceSuccess = sdk.SetUserFaceStr(dwMachineNumber, item.Pin, faceIndex, item.Face, item.Length);
+                                        isSuccess &= isFaceSuccess;
                                         break;
                                     case eSyncTB.delete:
                                         isSuccess &= sdk.SSR_DeleteEnrollData(dwMachineNumber, item.Pin, 12);
-                                        isSuccess2 = sdk.DelUserFace(dwMachineNumber, item.Pin, faceIndex);
+                                        isFaceSuccess = sdk.DelUserFace(dwMachineNumber, item.Pin, faceIndex);
                                         break;
                                     case eSyncTB.get:
                                         throw new Exception(this.IP4 + " Tác vụ này ko đc hỗ trợ, chỉ dùng save/delete!");
@@ -767,7 +767,7 @@ namespace SdkHelper
                                 {
                                     reportLog?.Invoke(this.IP4 + " Ghi nhân viên [mã thẻ = " + item.CardNo + ", Số sổ lương = " + item.Pin + "] thất bại.", false);
                                 }
-                                if (!isSuccess2)
+                                if (!isFaceSuccess)
                                 {
                                     reportLog?.Invoke($"{this.IP4} Ghi dử liệu khuôn mặt [mã thẻ = {item.CardNo}, Số sổ lương = {item.Pin}, face = {item.Face}, length = {item.Length}] thất bại.", false);
                                 }
